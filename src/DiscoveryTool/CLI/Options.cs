@@ -28,10 +28,14 @@ namespace DiscoveryTool.CLI
                  "Optional delay in seconds before system is analyzed. Default is 8 secs. Valid range [0..600] secs.")]
         public int DelayInSecs { get; set; }
 
-        [HelpOption]
+        /// <summary>
+        /// Set by Program from the parse; GetUsage builds its text from it.
+        /// </summary>
+        public ParserResult<Options> ParseResult { get; set; }
+
         public string GetUsage()
         {
-            var help = HelpText.AutoBuild(this, (HelpText current) => HelpText.DefaultParsingErrorsHandler(this, current), false);
+            var help = HelpText.AutoBuild(ParseResult, (HelpText current) => HelpText.DefaultParsingErrorsHandler(ParseResult, current), example => example, false);
 
             return help;
         }

@@ -32,9 +32,10 @@ namespace DiscoveryTool.CLI
         {
             var options = new Options();
 
-            if (!Parser.Default.ParseArguments(args, options))
+            options.ParseResult = Parser.Default.ParseArguments(() => options, args);
+            if (ParserResultType.Parsed != options.ParseResult.Tag)
             {
-                // The usage text is built but never printed here.
+                // The parser has printed the help and the errors already.
                 options.GetUsage();
                 Environment.Exit(DetectionErrorExitCode);
             }
@@ -49,7 +50,7 @@ namespace DiscoveryTool.CLI
             else if (options.DelayInSecs < 0 || options.DelayInSecs > 600)
             {
                 Console.WriteLine($"Invalid delay value supplied: {options.DelayInSecs}secs.");
-                options.GetUsage();
+                Console.WriteLine(options.GetUsage());
                 Environment.Exit(DetectionErrorExitCode);
             }
 
@@ -67,7 +68,7 @@ namespace DiscoveryTool.CLI
                 catch (Exception)
                 {
                     Console.WriteLine("Error in filepath parameter.");
-                    options.GetUsage();
+                    Console.WriteLine(options.GetUsage());
                     Environment.Exit(DetectionErrorExitCode);
                 }
             }
@@ -132,7 +133,10 @@ namespace DiscoveryTool.CLI
                 WriteToConsole();
             }
 
-            xmlDocWriter.writeDoc(options.FilePath, startTime);
+            if (options.WriteFile)
+            {
+                xmlDocWriter.writeDoc(options.FilePath, startTime);
+            }
 
             if (!options.DontWriteRegistry)
             {
