@@ -95,7 +95,7 @@ namespace DiscoveryTool
                 return;
             }
 
-            int error = VproData.MeDriver.GetReKeyStatus(out uint status);
+            int error = MeDriverData.GetReKeyStatus(out uint status);
             if (0 != error)
             {
                 reKeyStatus = ReKeyStatus.Undetermined;

@@ -75,7 +75,7 @@ namespace DiscoveryTool.DataAccess
         /// <summary>
         /// Asks the wrapper for the re-key status; returns 0 or the driver error code.
         /// </summary>
-        public int GetReKeyStatus(out uint status)
+        public static int GetReKeyStatus(out uint status)
         {
             return Is64Bit() ? NativeMethods64.GetReKeyStatus(out status) : NativeMethods32.GetReKeyStatus(out status);
         }
