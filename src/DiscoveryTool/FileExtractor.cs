@@ -114,7 +114,7 @@ namespace DiscoveryTool
             }
         }
 
-        private static bool Is64Bit()
+        internal static bool Is64Bit()
         {
             return IntPtr.Size == 8;
         }

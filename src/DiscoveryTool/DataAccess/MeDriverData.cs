@@ -45,7 +45,7 @@ namespace DiscoveryTool.DataAccess
         public MeDriverData()
         {
             string wrapperPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
-                Is64Bit() ? "HeciWrapper64.dll" : "HeciWrapper32.dll");
+                FileExtractor.Is64Bit() ? "HeciWrapper64.dll" : "HeciWrapper32.dll");
             DllFilePresent = File.Exists(wrapperPath);
             if (!DllFilePresent)
             {
@@ -56,7 +56,7 @@ namespace DiscoveryTool.DataAccess
             var operational = new ushort[4];
             var recovery = new ushort[4];
             int platformType;
-            errorCode = Is64Bit()
+            errorCode = FileExtractor.Is64Bit()
                 ? NativeMethods64.GetFwInfo(out platformType, operational, recovery, out SVN)
                 : NativeMethods32.GetFwInfo(out platformType, operational, recovery, out SVN);
             if (0 != errorCode)
@@ -77,7 +77,7 @@ namespace DiscoveryTool.DataAccess
         /// </summary>
         public static int GetReKeyStatus(out uint status)
         {
-            return Is64Bit() ? NativeMethods64.GetReKeyStatus(out status) : NativeMethods32.GetReKeyStatus(out status);
+            return FileExtractor.Is64Bit() ? NativeMethods64.GetReKeyStatus(out status) : NativeMethods32.GetReKeyStatus(out status);
         }
 
         public static string getFamilyName(PlatformType platformType)
@@ -98,14 +98,6 @@ namespace DiscoveryTool.DataAccess
         private static Version ToVersion(ushort[] parts)
         {
             return new Version(parts[0], parts[1], parts[2], parts[3]);
-        }
-
-        /// <summary>
-        /// The process bitness picks the wrapper, as in FileExtractor's lists.
-        /// </summary>
-        private static bool Is64Bit()
-        {
-            return IntPtr.Size == 8;
         }
 
         private static class NativeMethods64
