@@ -145,8 +145,16 @@ namespace DiscoveryTool
         }
 
         /// <summary>
-        /// True only when every explicit and inherited access rule names the built-in
-        /// Administrators group; a rule for any other account, even SYSTEM, makes it false. A
+        /// Rights that let an account change the folder, its files or their rules; the last two
+        /// bits are generic write and generic all.
+        /// </summary>
+        private const FileSystemRights WriteRights = FileSystemRights.Write | FileSystemRights.Delete |
+            FileSystemRights.DeleteSubdirectoriesAndFiles | FileSystemRights.ChangePermissions |
+            FileSystemRights.TakeOwnership | (FileSystemRights)0x50000000;
+
+        /// <summary>
+        /// True when every explicit and inherited rule that allows any of the write rights names
+        /// the built-in Administrators group or SYSTEM; rules that only read, or deny, pass. A
         /// folder with no rules at all passes.
         /// </summary>
         public static bool FolderAdminsAccessOnly(string dirPath)
@@ -154,9 +162,11 @@ namespace DiscoveryTool
             var di = new DirectoryInfo(dirPath);
             var acl = di.GetAccessControl(AccessControlSections.All);
             var rules = acl.GetAccessRules(true, true, typeof(SecurityIdentifier));
-            return rules.Cast<AuthorizationRule>()
-                .All(rule => ((SecurityIdentifier)rule.IdentityReference)
-                .IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid));
+            return rules.Cast<FileSystemAccessRule>()
+                .All(rule => rule.AccessControlType == AccessControlType.Deny
+                    || (rule.FileSystemRights & WriteRights) == 0
+                    || ((SecurityIdentifier)rule.IdentityReference).IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid)
+                    || ((SecurityIdentifier)rule.IdentityReference).IsWellKnown(WellKnownSidType.LocalSystemSid));
         }
 
         /// <summary>

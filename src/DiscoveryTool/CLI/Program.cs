@@ -79,8 +79,8 @@ namespace DiscoveryTool.CLI
                 !FileExtractor.FolderAdminsAccessOnly(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location))
                 )
             {
-                // Exits silently when the executable's folder grants access to anyone other than
-                // Administrators, so helpers are not loaded from a folder other users can write.
+                // Exits silently when the executable's folder lets anyone other than Administrators
+                // or SYSTEM write, so helpers are not loaded from a folder other users can write.
                 Environment.Exit(DetectionErrorExitCode);
             }
 
