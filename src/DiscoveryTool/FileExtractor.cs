@@ -67,7 +67,7 @@ namespace DiscoveryTool
 
             foreach (var file in bulkFiles)
             {
-                if (!Intel.Cyrator.Security.Authenticode.Authenticode.AuthernicateDLL(Path.Combine(DLLPath, file)))
+                if (!Intel.Cyrator.Security.Authenticode.Authenticode.AuthenticateDLL(Path.Combine(DLLPath, file)))
                 {
                     throw new CertSignException(file);
                 }
@@ -83,9 +83,9 @@ namespace DiscoveryTool
         {
             var requestingAssemblyName = new AssemblyName(args.Name);
             string reqAssemblyName = requestingAssemblyName.Name;
-            string embdddedResourceName = _namespace + "." + reqAssemblyName + ".dll";
+            string embeddedResourceName = _namespace + "." + reqAssemblyName + ".dll";
             
-            using (Stream reqStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(embdddedResourceName))
+            using (Stream reqStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(embeddedResourceName))
             {
                 if (reqStream == null)
                 {

@@ -41,7 +41,7 @@ namespace Intel.Cyrator.Security.Authenticode
         /// </summary>
         /// <param name="dllPath">Path to a dll file on your computer to be verified.</param>
         /// <returns>True if successfully authenticated, false otherwise.</returns>
-        public static bool AuthernicateDLL(string dllPath)
+        public static bool AuthenticateDLL(string dllPath)
         {
             // Both must pass: Windows trust verification, then a thumbprint match.
             return VerifyFileTrust(dllPath) &&
