@@ -62,10 +62,10 @@ namespace DiscoveryTool
         {
             // The process bitness, not the OS bitness, picks the list: a 32-bit process on 64-bit
             // Windows checks the x86 names.
-            var bulkFiles = Is64Bit() ? X64 : X86;
+            var helperFiles = Is64Bit() ? X64 : X86;
             string DLLPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-            foreach (var file in bulkFiles)
+            foreach (var file in helperFiles)
             {
                 if (!Intel.Cyrator.Security.Authenticode.Authenticode.AuthenticateDLL(Path.Combine(DLLPath, file)))
                 {
@@ -93,11 +93,11 @@ namespace DiscoveryTool
                     // we are unable to resolve the requsting stream
                     return null;
                 }
-                byte[] files = new byte[reqStream.Length];
+                byte[] assemblyBytes = new byte[reqStream.Length];
                 // A single Read is relied on to fill the whole buffer; the return value is not
                 // checked.
-                reqStream.Read(files, 0, files.Length);
-                return Assembly.Load(files);
+                reqStream.Read(assemblyBytes, 0, assemblyBytes.Length);
+                return Assembly.Load(assemblyBytes);
             }
         }
 
@@ -191,10 +191,10 @@ namespace DiscoveryTool
 
             if (localization) LoadLocalizationFiles();
 
-            var argumentList = Is64Bit() ? X64 : X86;
-            foreach (var argument in argumentList)
+            var helperFiles = Is64Bit() ? X64 : X86;
+            foreach (var file in helperFiles)
             {
-                LoadNativeFile(argument);
+                LoadNativeFile(file);
             }
         }
 
