@@ -43,7 +43,7 @@ namespace DiscoveryTool.CLI
             if (options.DelayInSecs > 0 && options.DelayInSecs <= 600)
             {
                 Console.WriteLine(
-                    $"{"INTEL-SA-00086 Detection Tool"} will start analysis in {options.DelayInSecs}sec.");
+                    $"INTEL-SA-00086 Detection Tool will start analysis in {options.DelayInSecs}sec.");
                 Thread.Sleep(options.DelayInSecs * 1000);
                 Messages.WriteDebugLine("Start processing");
             }
@@ -92,7 +92,7 @@ namespace DiscoveryTool.CLI
             catch (FileExtractor.CertSignException e)
             {
                 Console.WriteLine(
-                    $"The signature of the file {e.Message} cannot be validated.\nPlease refer to the {"INTEL-SA-00086 Detection Tool"} user guide for more information.");
+                    $"The signature of the file {e.Message} cannot be validated.\nPlease refer to the INTEL-SA-00086 Detection Tool user guide for more information.");
                 Environment.Exit(DetectionErrorExitCode);
             }
 
@@ -155,7 +155,7 @@ namespace DiscoveryTool.CLI
         {
             Console.WriteLine("INTEL-SA-00086 Detection Tool");
 
-            Console.WriteLine($"{"Application Version:"} {Assembly.GetExecutingAssembly().GetName().Version}");
+            Console.WriteLine($"Application Version: {Assembly.GetExecutingAssembly().GetName().Version}");
 
             if (MeDriverData.PlatformType.Indeterminate == VproData.MeDriver.FwPlatformType)
             {
@@ -167,34 +167,34 @@ namespace DiscoveryTool.CLI
                 Console.WriteLine();
             }
 
-            Console.WriteLine($"{"Computer Name:"} {OsData.ComputerName}");
-            Console.WriteLine($"{"Scan date:"} {DateTime.Now}");
+            Console.WriteLine($"Computer Name: {OsData.ComputerName}");
+            Console.WriteLine($"Scan date: {DateTime.Now}");
             Console.WriteLine();
 
-            Console.WriteLine($"*** {"Host Computer Information"} ***");
-            Console.WriteLine($"{"Manufacturer:"} {OsData.ComputerManufacturer}");
-            Console.WriteLine($"{"Model:"} {OsData.ComputerModel}");
-            Console.WriteLine($"{"Processor Name:"} {OsData.CpuBrandstring}");
-            Console.WriteLine($"{"OS Version:"} {OsData.OsVersion}");
+            Console.WriteLine("*** Host Computer Information ***");
+            Console.WriteLine($"Manufacturer: {OsData.ComputerManufacturer}");
+            Console.WriteLine($"Model: {OsData.ComputerModel}");
+            Console.WriteLine($"Processor Name: {OsData.CpuBrandstring}");
+            Console.WriteLine($"OS Version: {OsData.OsVersion}");
             Console.WriteLine();
 
-            Console.WriteLine($"*** {"Intel(R) ME Information"} ***");
-            Console.WriteLine($"{"Engine:"} {MeDriverData.getFamilyName(VproData.MeDriver.FwPlatformType)}");
+            Console.WriteLine("*** Intel(R) ME Information ***");
+            Console.WriteLine($"Engine: {MeDriverData.getFamilyName(VproData.MeDriver.FwPlatformType)}");
             if (MeDriverData.PlatformType.Peg == VproData.MeDriver.FwPlatformType)
             {
-                Console.WriteLine($"{"Operational Version:"} {((VproData.MeDriver.FwVersions != null) && (VproData.MeDriver.FwVersions.OperationalFwVersion != null) ? VproData.MeDriver.FwVersions.OperationalFwVersion.ToString() : "Unknown")}");
-                Console.WriteLine($"{"Recovery Version:"} {((VproData.MeDriver.FwVersions != null) && (VproData.MeDriver.FwVersions.RecoveryFwVersion != null) ? VproData.MeDriver.FwVersions.RecoveryFwVersion.ToString() : "Unknown")}");
+                Console.WriteLine($"Operational Version: {((VproData.MeDriver.FwVersions != null) && (VproData.MeDriver.FwVersions.OperationalFwVersion != null) ? VproData.MeDriver.FwVersions.OperationalFwVersion.ToString() : "Unknown")}");
+                Console.WriteLine($"Recovery Version: {((VproData.MeDriver.FwVersions != null) && (VproData.MeDriver.FwVersions.RecoveryFwVersion != null) ? VproData.MeDriver.FwVersions.RecoveryFwVersion.ToString() : "Unknown")}");
             }
             else
             {
-                Console.WriteLine($"{"Version:"} {((VproData.MeDriver.FwVersions != null) && (VproData.MeDriver.FwVersions.OperationalFwVersion != null) ? VproData.MeDriver.FwVersions.OperationalFwVersion.ToString() : "Unknown")}");
+                Console.WriteLine($"Version: {((VproData.MeDriver.FwVersions != null) && (VproData.MeDriver.FwVersions.OperationalFwVersion != null) ? VproData.MeDriver.FwVersions.OperationalFwVersion.ToString() : "Unknown")}");
             }
-            Console.WriteLine($"{"SVN:"} {VproData.MeDriver.SVN}");
+            Console.WriteLine($"SVN: {VproData.MeDriver.SVN}");
             Console.WriteLine();
-            Console.WriteLine($"*** {"Risk Assessment"} ***");
+            Console.WriteLine("*** Risk Assessment ***");
 
             Console.WriteLine(
-                $"{"Based on the analysis performed by this tool:"} {BizLogic.riskFullNames(BizLogic.currentRisk)}");
+                $"Based on the analysis performed by this tool: {BizLogic.riskFullNames(BizLogic.currentRisk)}");
             // NotNeeded and NotSupported print nothing; Undetermined and the nonzero statuses
             // print their text.
             if ((BizLogic.reKeyStatus != BizLogic.ReKeyStatus.NotSupported) &&
@@ -212,8 +212,8 @@ namespace DiscoveryTool.CLI
 
             Console.WriteLine();
             Console.WriteLine(
-                $"For more information refer to the SA-00086 Detection Tool Guide or the Intel security advisory Intel-SA-00086 at the following link: https://security-center.example/advisory.aspx?id=SA-00086&languageid=en-fr");
-            Console.WriteLine($"Copyright(C) 2017-2018, Intel Corporation, All rights reserved.");
+                "For more information refer to the SA-00086 Detection Tool Guide or the Intel security advisory Intel-SA-00086 at the following link: https://security-center.example/advisory.aspx?id=SA-00086&languageid=en-fr");
+            Console.WriteLine("Copyright(C) 2017-2018, Intel Corporation, All rights reserved.");
         }
     }
 }
