@@ -35,9 +35,7 @@ namespace DiscoveryTool.CLI
 
         public string GetUsage()
         {
-            var help = HelpText.AutoBuild(ParseResult, (HelpText current) => HelpText.DefaultParsingErrorsHandler(ParseResult, current), example => example, false);
-
-            return help;
+            return HelpText.AutoBuild(ParseResult, (HelpText current) => HelpText.DefaultParsingErrorsHandler(ParseResult, current), example => example, false);
         }
     }
 }

@@ -24,8 +24,7 @@ namespace DiscoveryTool.CLI
             DetectionErrorExitCode = 11;
 
             // Load relevant file
-            AppDomain currentDomain = AppDomain.CurrentDomain;
-            FileExtractor.Init("DiscoveryTool.CLI", currentDomain);
+            FileExtractor.Init("DiscoveryTool.CLI", AppDomain.CurrentDomain);
         }
 
         private static void Main(string[] args)
@@ -122,7 +121,7 @@ namespace DiscoveryTool.CLI
             {
                 // Any nonzero status value means a re-key is needed; that value is also logged as
                 // REKEY_ERROR.
-                bool bNeedReKey = ((uint) BizLogic.reKeyStatus != 0);
+                bool bNeedReKey = BizLogic.reKeyStatus != BizLogic.ReKeyStatus.NotNeeded;
                 lw.log($"Re-Key needed: {(bNeedReKey ? "True" : "False")}");
                 if (bNeedReKey)
                     lw.log($"REKEY_ERROR value: {(int) BizLogic.reKeyStatus}");
