@@ -27,7 +27,6 @@ namespace Intel.Cyrator.Security.Authenticode
         /// Revocation data comes only from the local cache, so the check makes no network requests.
         /// </summary>
         private const uint WTD_CACHE_ONLY_URL_RETRIEVAL = 0x00001000;
-        // Disables fetching from the network and only uses the crypt32 cache
         private const uint WTD_STATEACTION_IGNORE = 0x00000000; //  IGNORE
         private const uint WTD_UI_NONE = 2; // no UI
 
